@@ -14,12 +14,12 @@ namespace MelvaBex
     public class InstallerTests : IDisposable
     {
         const string UninstKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\PriritorFileDedup";
-        static readonly string Registry_ = Scratch();
+        static readonly string RegistryStore = Scratch();
         readonly string dir = Scratch();
 
         static InstallerTests()
         {
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Registry_);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", RegistryStore);
         }
 
         public InstallerTests()
@@ -33,6 +33,7 @@ namespace MelvaBex
         {
             // The installed stand-in app, started when an install succeeds.
             Process.Start("pkill", "-f " + dir).WaitForExit();
+            Directory.Delete(dir, true);
         }
 
         static string Scratch()
@@ -191,7 +192,7 @@ namespace MelvaBex
             // The uninstaller gets a copy of the registry: this process caches the keys it has
             // opened, and would not see the child delete one.
             string store = Path.Combine(dir, "registry");
-            Process.Start("cp", "-r " + Registry_ + " " + store).WaitForExit();
+            Process.Start("cp", "-r " + RegistryStore + " " + store).WaitForExit();
             string entry = Path.Combine(store, "LocalMachine", UninstKey.ToLowerInvariant().Replace('\\', '/'));
 
             Uninstall(target, store, "No");

@@ -170,7 +170,11 @@ namespace MelvaBex
         {
             string home = Path.Combine(dir, "home");
             string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "uninstall.exe /uninstall") { UseShellExecute = false, WorkingDirectory = target };
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(target, "uninstall.exe") + "\" /uninstall")
+            {
+                // Under Mono the Start-menu folder is found in the current directory.
+                UseShellExecute = false, WorkingDirectory = dir
+            };
             psi.EnvironmentVariables["HOME"] = home;
             psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = store;
             psi.EnvironmentVariables["PATH"] = stubs + ":" + Environment.GetEnvironmentVariable("PATH");
@@ -194,14 +198,17 @@ namespace MelvaBex
             string store = Path.Combine(dir, "registry");
             Process.Start("cp", "-r " + RegistryStore + " " + store).WaitForExit();
             string entry = Path.Combine(store, "LocalMachine", UninstKey.ToLowerInvariant().Replace('\\', '/'));
+            string startMenu = Path.Combine(dir, "文件查重助手");
 
             Uninstall(target, store, "No");
             Assert.True(File.Exists(lnk));
+            Assert.True(Directory.Exists(startMenu));
             Assert.True(Directory.Exists(entry));
             Assert.True(File.Exists(Path.Combine(target, "文件查重助手.exe")));
 
             Uninstall(target, store, "Yes", "OK");
             Assert.False(File.Exists(lnk));
+            Assert.False(Directory.Exists(startMenu));
             Assert.False(Directory.Exists(entry));
             for (int i = 0; i < 50 && Directory.Exists(target); i++) Thread.Sleep(200);
             Assert.False(Directory.Exists(target));

@@ -319,7 +319,7 @@ namespace MelvaBex
         // ---------------------------------------------------------
         // 卸载（由 安装目录\uninstall.exe /uninstall 调用）
         //   1) 先删掉 桌面快捷方式 + 开始菜单文件夹（以及菜单里的快捷方式）
-        //   2) 再删掉安装目录（由批处理延后删除，避免删自己）
+        //   2) 再删掉安装的文件和已空的安装目录（由批处理延后删除，避免删自己）
         // ---------------------------------------------------------
         static void DoUninstall()
         {
@@ -353,16 +353,21 @@ namespace MelvaBex
             }
             catch { }
 
-            // 2) 延后删除安装目录（本进程退出后）
+            // 2) 延后删除安装的文件和已空的安装目录（本进程退出后）
             string bat = Path.Combine(Path.GetTempPath(), "mhn_uninstall_" + Guid.NewGuid().ToString("N") + ".bat");
-            // The batch pauses about three seconds (four pings one second apart) before rmdir, to
-            // give this process time to exit and release uninstall.exe inside instDir. Percent
-            // signs are doubled because cmd expands %NAME% inside batch files; the batch deletes
-            // itself as its last line.
+            // The batch pauses about three seconds (four pings one second apart) before the
+            // deletes, to give this process time to exit and release uninstall.exe inside instDir.
+            // It deletes only the files the installer put there, then removes instDir only when
+            // it is empty, so files of the user's in the folder stay. Percent signs are
+            // doubled because cmd expands %NAME% inside batch files; the batch deletes itself as
+            // its last line.
             string batText =
                 "@echo off\r\n" +
                 "ping 127.0.0.1 -n 4 >nul\r\n" +
-                "rmdir /s /q \"" + instDir.Replace("%", "%%") + "\"\r\n" +
+                "del \"" + Path.Combine(instDir, "文件查重助手.exe").Replace("%", "%%") + "\"\r\n" +
+                "del \"" + Path.Combine(instDir, "app.ico").Replace("%", "%%") + "\"\r\n" +
+                "del \"" + Path.Combine(instDir, "uninstall.exe").Replace("%", "%%") + "\"\r\n" +
+                "rmdir \"" + instDir.Replace("%", "%%") + "\"\r\n" +
                 "del \"" + bat.Replace("%", "%%") + "\"\r\n";
             // Encoding.Default writes no byte-order mark, which cmd would otherwise read as part
             // of the first command.

@@ -212,6 +212,16 @@ namespace MelvaBex
             Assert.False(Directory.Exists(entry));
             for (int i = 0; i < 50 && Directory.Exists(target); i++) Thread.Sleep(200);
             Assert.False(Directory.Exists(target));
+
+            // Installed into a folder that holds a file of the user's: only the installed files go.
+            string own = Path.Combine(target, "notes.txt");
+            Directory.CreateDirectory(target);
+            File.WriteAllText(own, "");
+            Install();
+            File.Copy(typeof(InstallerForm).Assembly.Location, Path.Combine(target, "uninstall.exe"), true);
+            Uninstall(target, store, "Yes", "OK");
+            for (int i = 0; i < 50 && File.Exists(Path.Combine(target, "uninstall.exe")); i++) Thread.Sleep(200);
+            Assert.Equal(new[] { own }, Directory.GetFiles(target));
         }
     }
 }

@@ -358,20 +358,22 @@ namespace MelvaBex
             // The batch pauses about three seconds (four pings one second apart) before the
             // deletes, to give this process time to exit and release uninstall.exe inside instDir.
             // It deletes only the files the installer put there, then removes instDir only when
-            // it is empty, so files of the user's in the folder stay. Percent signs are
-            // doubled because cmd expands %NAME% inside batch files; the batch deletes itself as
-            // its last line.
+            // it is empty, so files of the user's in the folder stay. chcp 65001 makes cmd read
+            // the lines after it as UTF-8, so the path survives any ANSI/OEM code page. Percent
+            // signs are doubled because cmd expands %NAME% inside batch files; the batch deletes
+            // itself as its last line.
             string batText =
                 "@echo off\r\n" +
+                "chcp 65001 >nul\r\n" +
                 "ping 127.0.0.1 -n 4 >nul\r\n" +
                 "del \"" + Path.Combine(instDir, "文件查重助手.exe").Replace("%", "%%") + "\"\r\n" +
                 "del \"" + Path.Combine(instDir, "app.ico").Replace("%", "%%") + "\"\r\n" +
                 "del \"" + Path.Combine(instDir, "uninstall.exe").Replace("%", "%%") + "\"\r\n" +
                 "rmdir \"" + instDir.Replace("%", "%%") + "\"\r\n" +
                 "del \"" + bat.Replace("%", "%%") + "\"\r\n";
-            // Encoding.Default writes no byte-order mark, which cmd would otherwise read as part
-            // of the first command.
-            File.WriteAllText(bat, batText, System.Text.Encoding.Default);
+            // UTF-8 without a byte-order mark, which cmd would otherwise read as part of the first
+            // command.
+            File.WriteAllText(bat, batText, new System.Text.UTF8Encoding(false));
             // The batch is started hidden and not awaited, so this process can exit and unlock its
             // files before rmdir runs.
             Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + bat + "\"")

@@ -159,11 +159,17 @@ namespace MelvaBex
             }
         }
 
-        // Waits for the button window of that name in a message box, then clicks it.
+        // Waits for the button window of that name in a message box to show, then clicks it
+        // until it is gone: a click that comes before the box takes input is lost.
         static void ClickButton(string name)
         {
-            for (int i = 0; i < 100 && Xdotool("search --name ^" + name + "$") == ""; i++) Thread.Sleep(200);
-            Xdotool("search --name ^" + name + "$ mousemove --window %1 5 5 click 1");
+            string search = "search --onlyvisible --name ^" + name + "$";
+            for (int i = 0; i < 100 && Xdotool(search) == ""; i++) Thread.Sleep(200);
+            for (int i = 0; i < 20 && Xdotool(search) != ""; i++)
+            {
+                Xdotool(search + " mousemove --window %1 5 5 click 1");
+                Thread.Sleep(500);
+            }
         }
 
         void Uninstall(string target, string store, params string[] buttons)

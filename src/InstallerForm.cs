@@ -375,7 +375,7 @@ namespace MelvaBex
             // command.
             File.WriteAllText(bat, batText, new System.Text.UTF8Encoding(false));
             // The batch is started hidden and not awaited, so this process can exit and unlock its
-            // files before rmdir runs.
+            // files before the deletes run.
             Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + bat + "\"")
             {
                 CreateNoWindow = true,

@@ -194,8 +194,8 @@ namespace MelvaBex
                 MessageBox.Show("请先同意使用条款才能继续安装！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            string savePath = txtPath.Text.Trim();
-            if (string.IsNullOrEmpty(savePath))
+            string installPath = txtPath.Text.Trim();
+            if (string.IsNullOrEmpty(installPath))
             {
                 MessageBox.Show("请选择安装目录！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
@@ -205,18 +205,18 @@ namespace MelvaBex
                 // Folder creation and the two resource extractions are not wrapped, so their
                 // failure aborts the install with the error box; the uninstaller copy, shortcuts
                 // and registry entry below are best-effort and fail silently.
-                if (!Directory.Exists(savePath)) Directory.CreateDirectory(savePath);
+                if (!Directory.Exists(installPath)) Directory.CreateDirectory(installPath);
 
                 bool is64 = Environment.Is64BitOperatingSystem;
-                string exeDest = Path.Combine(savePath, "文件查重助手.exe");
+                string exeDest = Path.Combine(installPath, "文件查重助手.exe");
                 // Bitness is taken from the OS, not this process, so a 64-bit OS gets the 64-bit
                 // build even when the installer runs as 32-bit.
                 string exeRes = is64 ? "Embedded.AppExe64" : "Embedded.AppExe86";
                 ExtractResource(exeRes, exeDest);
-                ExtractResource("Embedded.AppIco", Path.Combine(savePath, "app.ico"));
+                ExtractResource("Embedded.AppIco", Path.Combine(installPath, "app.ico"));
                 try
                 {
-                    string uninstDest = Path.Combine(savePath, "uninstall.exe");
+                    string uninstDest = Path.Combine(installPath, "uninstall.exe");
                     // uninstall.exe is a copy of this installer, and the UninstallString below
                     // runs it with /uninstall, which Main routes to DoUninstall. An existing copy
                     // is left as is.
@@ -229,7 +229,7 @@ namespace MelvaBex
                     try
                     {
                         string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                        CreateShortcut(Path.Combine(desktop, "文件查重助手.lnk"), exeDest, savePath);
+                        CreateShortcut(Path.Combine(desktop, "文件查重助手.lnk"), exeDest, installPath);
                     }
                     catch { }
                 }
@@ -237,7 +237,7 @@ namespace MelvaBex
                 {
                     string startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), AppName);
                     Directory.CreateDirectory(startMenu);
-                    CreateShortcut(Path.Combine(startMenu, "文件查重助手.lnk"), exeDest, savePath);
+                    CreateShortcut(Path.Combine(startMenu, "文件查重助手.lnk"), exeDest, installPath);
                 }
                 catch { }
                 try
@@ -251,10 +251,10 @@ namespace MelvaBex
                         key.SetValue("DisplayName", AppName);
                         key.SetValue("DisplayVersion", AppVer);
                         key.SetValue("Publisher", "示例工作室");
-                        key.SetValue("InstallLocation", savePath);
+                        key.SetValue("InstallLocation", installPath);
                         // The path is quoted because it may contain spaces; Main matches
                         // /uninstall case-insensitively.
-                        key.SetValue("UninstallString", "\"" + Path.Combine(savePath, "uninstall.exe") + "\" /uninstall");
+                        key.SetValue("UninstallString", "\"" + Path.Combine(installPath, "uninstall.exe") + "\" /uninstall");
                         key.SetValue("DisplayIcon", exeDest);
                         key.SetValue("NoModify", 1);
                         key.SetValue("NoRepair", 1);
@@ -268,7 +268,7 @@ namespace MelvaBex
                 // installPathResult doubles as the success flag: OnFormClosed shows the result and
                 // launches the app only when it is non-null, so Cancel or a failed install closes
                 // quietly.
-                installPathResult = savePath;
+                installPathResult = installPath;
                 is64Result = is64;
                 Close();
             }

@@ -154,7 +154,7 @@ namespace MelvaBex
             btnInstall.Font = new Font("Microsoft YaHei UI", 10f, FontStyle.Bold);
             btnInstall.Cursor = Cursors.Hand;
             btnInstall.Enabled = false;
-            btnInstall.Click += new EventHandler(BtnInstall_Click);
+            btnInstall.Click += BtnInstall_Click;
             // Install is enabled only while Agree is checked; BtnInstall_Click checks again
             // anyway.
             rdoAgree.CheckedChanged += delegate
@@ -211,8 +211,7 @@ namespace MelvaBex
                 string exeDest = Path.Combine(installPath, "文件查重助手.exe");
                 // Bitness is taken from the OS, not this process, so a 64-bit OS gets the 64-bit
                 // build even when the installer runs as 32-bit.
-                string exeRes = is64 ? "Embedded.AppExe64" : "Embedded.AppExe86";
-                ExtractResource(exeRes, exeDest);
+                ExtractResource(is64 ? "Embedded.AppExe64" : "Embedded.AppExe86", exeDest);
                 ExtractResource("Embedded.AppIco", Path.Combine(installPath, "app.ico"));
                 try
                 {
@@ -294,8 +293,7 @@ namespace MelvaBex
 
         private void ExtractResource(string name, string dest)
         {
-            Assembly asm = Assembly.GetExecutingAssembly();
-            using (Stream s = asm.GetManifestResourceStream(name))
+            using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
             {
                 if (s == null) throw new Exception("缺少嵌入资源: " + name);
                 // FileMode.Create truncates an existing file; if a running copy holds it open,

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -371,7 +372,7 @@ namespace MelvaBex
                 "del \"" + bat.Replace("%", "%%") + "\"\r\n";
             // UTF-8 without a byte-order mark, which cmd would otherwise read as part of the first
             // command.
-            File.WriteAllText(bat, batText, new System.Text.UTF8Encoding(false));
+            File.WriteAllText(bat, batText, new UTF8Encoding(false));
             // The batch is started hidden and not awaited, so this process can exit and unlock its
             // files before the deletes run.
             Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + bat + "\"")
